@@ -288,7 +288,7 @@ namespace SuspectDataBase
             SqlConnection conect = new SqlConnection(this.CrearCadenaConexion("Master"));
             // INIT overwrites any backup sets already in the target, and STATS=10 reports progress
             // every 10 percent.
-            SqlCommand comand = new SqlCommand(@"BACKUP DATABASE " + CitarNombre(this.BaseDatos) + " TO DISK='" + CitarTexto(AppDomain.CurrentDomain.BaseDirectory) + @"' WITH INIT,STATS=10", conect);
+            SqlCommand comand = new SqlCommand(@"BACKUP DATABASE " + CitarNombre(this.BaseDatos) + " TO DISK='" + CitarTexto(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.BaseDatos + ".bak")) + @"' WITH INIT,STATS=10", conect);
             comand.Connection.Open();
             comand.CommandTimeout = 900000;
             comand.ExecuteNonQuery();
