@@ -7,6 +7,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Data.Sql;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace SuspectDataBase
 {   //class INTERMEDIO ENTRE LA VISTA Y LA BASE DE DATOS
@@ -173,7 +174,7 @@ namespace SuspectDataBase
             string query = LeerArchivo(this.ObtenerRutaSistema() + this._baseDatos + ".sql");
 
             //Remplazar Comandos GO por nada.
-            query = query.Replace("GO\n", " \n").Replace("GO\r\n", " \r\n").Replace("GO", "");
+            query = Regex.Replace(query, @"^[ \t]*GO[ \t]*\r?$", " ", RegexOptions.Multiline);
    
             //Crear BD
             CrearBaseDatos();

@@ -1,57 +1,124 @@
 using System;
+using System.Data;
 using System.Data.SqlClient;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
+using Timer = System.Windows.Forms.Timer;
 
 namespace SuspectDataBase.Tests
 {
-    [Collection("Servidor")]
-    public class TrabajosTests
+    //Cada prueba arranca el servidor SQL de reemplazo en un puerto y una carpeta propios
+    public class TrabajosTests : IDisposable
     {
         private const string Consulta = "SELECT * FROM Clientes ORDER BY Id; SELECT * FROM Pagos ORDER BY Id";
 
-        private readonly ServidorFixture _servidor;
+        private readonly string _carpeta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+        private readonly Process _servidor;
+        private readonly int _puerto;
 
-        public TrabajosTests(ServidorFixture servidor)
+        public TrabajosTests()
         {
-            this._servidor = servidor;
+            Directory.CreateDirectory(this._carpeta);
+            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+            libre.Start();
+            this._puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+            libre.Stop();
+            this._servidor = Process.Start("mono", "ServidorSql.exe \"" + this._carpeta + "\" " + this._puerto);
+            //El servidor crea master.mdf cuando ya escucha
+            while (!File.Exists(Path.Combine(this._carpeta, "master.mdf")))
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        public void Dispose()
+        {
+            this._servidor.Kill();
+            Directory.Delete(this._carpeta, true);
+        }
+
+        private Reparacion Nueva(string baseDatos)
+        {
+            return new Reparacion { Servidor = "localhost," + this._puerto, Usuario = "sa", BaseDatos = baseDatos };
+        }
+
+        //Crea la base con dos tablas y algunas filas
+        private void CrearBase(string baseDatos)
+        {
+            this.Nueva(baseDatos).CrearBaseDatos();
+            this.Filas(baseDatos, "CREATE TABLE Clientes (Id INTEGER, Nombre TEXT); CREATE TABLE Pagos (Id INTEGER, Monto REAL);"
+                + " INSERT INTO Clientes VALUES (1, 'DIEGO'), (2, 'O''Neil'), (3, NULL); INSERT INTO Pagos VALUES (1, 10.5), (2, 7)");
+        }
+
+        private string Filas(string baseDatos, string sql)
+        {
+            DataSet ds = new DataSet();
+            new SqlDataAdapter(sql, this.Nueva(baseDatos).CrearCadenaConexion(baseDatos)).Fill(ds);
+            return ds.GetXml();
         }
 
         [Fact]
         public void DiagnosticoDeBaseSanaDanadaYDesconocida()
         {
-            this._servidor.CrearBase("Diagnostico");
-            Reparacion reparacion = this._servidor.Nueva("Diagnostico");
+            this.CrearBase("Diagnostico");
+            Reparacion reparacion = this.Nueva("Diagnostico");
             Assert.Equal("No se encontro ningún problema con la base de datos indicada.", reparacion.VerDiagnostico());
 
             //Se dañan los punteros a las celdas de la pagina 2
-            using (FileStream archivo = File.OpenWrite(Path.Combine(this._servidor.Carpeta, "Diagnostico.mdf")))
+            using (FileStream archivo = File.OpenWrite(Path.Combine(this._carpeta, "Diagnostico.mdf")))
             {
                 archivo.Seek(4104, SeekOrigin.Begin);
-                archivo.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }, 0, 8);
+                archivo.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 0, 4);
             }
             Assert.StartsWith("La razón de la perdida de la Base de Datos es la siguiente: \nOn tree page 2", reparacion.VerDiagnostico());
 
-            Exception ex = Assert.Throws<Exception>(() => this._servidor.Nueva("NoExiste").VerDiagnostico());
+            Exception ex = Assert.Throws<Exception>(() => this.Nueva("NoExiste").VerDiagnostico());
             Assert.StartsWith("Database 'NoExiste' does not exist.", ex.Message);
         }
 
         [Fact]
         public void RespaldoGuardaLasMismasFilas()
         {
-            this._servidor.CrearBase("Respaldo");
-            this._servidor.Nueva("Respaldo").RespaldarBaseDatos();
+            this.CrearBase("Respaldo");
+            this.Nueva("Respaldo").RespaldarBaseDatos();
 
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Respaldo.bak"), Path.Combine(this._servidor.Carpeta, "Copia.mdf"));
-            Assert.Equal(this._servidor.Filas("Respaldo", Consulta), this._servidor.Filas("Copia", Consulta));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Respaldo.bak"), Path.Combine(this._carpeta, "Copia.mdf"));
+            Assert.Equal(this.Filas("Respaldo", Consulta), this.Filas("Copia", Consulta));
         }
 
         [Fact]
-        public void EstadoDeEmergenciaDeBaseDesconocidaLanza()
+        public void ReparacionYRecuperacionDevuelvenLasMismasFilas()
         {
-            Reparacion reparacion = this._servidor.Nueva("master");
+            this.CrearBase("Sospechosa");
+            Reparacion reparacion = this.Nueva("Recuperada");
+            reparacion.BaseDatosReparar = "Sospechosa";
+            reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar);
+            for (int i = 0; i < 100 && !File.Exists(reparacion.ObtenerRutaSistema() + "Recuperada.sql"); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            //Cierra el mensaje modal de la recuperacion
+            Timer cierre = new Timer { Interval = 100 };
+            cierre.Tick += (origen, e) => Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList().ForEach(f => f.Close());
+            cierre.Start();
+            reparacion.RecuperarBaseDatos();
+            cierre.Stop();
+            Assert.Equal(this.Filas("Sospechosa", Consulta), this.Filas("Recuperada", Consulta));
+        }
+
+        [Fact]
+        public void ReparacionDeBaseDesconocidaLanza()
+        {
+            Reparacion reparacion = this.Nueva("Nueva");
             reparacion.BaseDatosReparar = "NoExiste";
-            Assert.Throws<SqlException>(() => reparacion.CambiarEstadoBaseDatos());
+            Assert.Throws<SqlException>(() => reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar));
         }
     }
 }
