@@ -30,8 +30,11 @@ public static class SqlPubWiz
                     }
                 }
             }
-            //El archivo se escribe de una vez, al final, pues quien llama toma su aparicion como el fin
-            File.WriteAllText(args[args.Length - 1], script);
+            //El archivo aparece entero al final, pues quien llama toma su aparicion como el fin
+            string ruta = args[args.Length - 1];
+            File.WriteAllText(ruta + ".tmp", script);
+            File.Delete(ruta);
+            File.Move(ruta + ".tmp", ruta);
             return 0;
         }
         catch (Exception ex)

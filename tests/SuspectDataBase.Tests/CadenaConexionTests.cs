@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using Xunit;
 
 namespace SuspectDataBase.Tests
@@ -10,11 +9,7 @@ namespace SuspectDataBase.Tests
         public void DatosCompletosDanCadenaConEsosValores()
         {
             Reparacion reparacion = new Reparacion { Servidor = "localhost,1433", Usuario = "sa", Contrasena = null };
-            SqlConnectionStringBuilder cadena = new SqlConnectionStringBuilder(reparacion.CrearCadenaConexion("Ventas"));
-            Assert.Equal("localhost,1433", cadena.DataSource);
-            Assert.Equal("Ventas", cadena.InitialCatalog);
-            Assert.Equal("sa", cadena.UserID);
-            Assert.Equal("", cadena.Password);
+            Assert.Equal("Data Source=localhost,1433;Initial Catalog=Ventas;User ID=sa;Password=", reparacion.CrearCadenaConexion("Ventas"));
         }
 
         [Theory]

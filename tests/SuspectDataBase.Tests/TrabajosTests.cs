@@ -13,7 +13,7 @@ using Timer = System.Windows.Forms.Timer;
 
 namespace SuspectDataBase.Tests
 {
-    //Cada prueba arranca el servidor SQL de reemplazo en un puerto y una carpeta propios
+    //Cada prueba con su propio servidor SQL de reemplazo
     public class TrabajosTests : IDisposable
     {
         private const string Consulta = "SELECT * FROM Clientes ORDER BY Id; SELECT * FROM Pagos ORDER BY Id";
@@ -71,11 +71,10 @@ namespace SuspectDataBase.Tests
             Assert.Equal("No se encontro ningún problema con la base de datos indicada.", reparacion.VerDiagnostico());
 
             //Se dañan los punteros a las celdas de la pagina 2
-            using (FileStream archivo = File.OpenWrite(Path.Combine(this._carpeta, "Diagnostico.mdf")))
-            {
-                archivo.Seek(4104, SeekOrigin.Begin);
-                archivo.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 0, 4);
-            }
+            string ruta = Path.Combine(this._carpeta, "Diagnostico.mdf");
+            byte[] bytes = File.ReadAllBytes(ruta);
+            bytes[4104] = bytes[4105] = 0xFF;
+            File.WriteAllBytes(ruta, bytes);
             Assert.StartsWith("La razón de la perdida de la Base de Datos es la siguiente: \nOn tree page 2", reparacion.VerDiagnostico());
 
             Exception ex = Assert.Throws<Exception>(() => this.Nueva("NoExiste").VerDiagnostico());
@@ -99,14 +98,18 @@ namespace SuspectDataBase.Tests
             Reparacion reparacion = this.Nueva("Recuperada");
             reparacion.BaseDatosReparar = "Sospechosa";
             reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar);
-            for (int i = 0; i < 100 && !File.Exists(reparacion.ObtenerRutaSistema() + "Recuperada.sql"); i++)
+
+            //p_Exited avisa en otro hilo cuando el asistente termino; se cierra en ese hilo
+            for (int i = 0; i < 300 && (Application.OpenForms.Count == 0 || !Application.OpenForms[0].IsHandleCreated); i++)
             {
                 Thread.Sleep(100);
             }
+            Form aviso = Application.OpenForms[0];
+            aviso.Invoke(new Action(aviso.Close));
 
             //Cierra el mensaje modal de la recuperacion
             Timer cierre = new Timer { Interval = 100 };
-            cierre.Tick += (origen, e) => Application.OpenForms.Cast<Form>().Where(f => !f.InvokeRequired).ToList().ForEach(f => f.Close());
+            cierre.Tick += (origen, e) => Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Close());
             cierre.Start();
             reparacion.RecuperarBaseDatos();
             cierre.Stop();
