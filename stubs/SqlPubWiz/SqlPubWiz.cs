@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 public static class SqlPubWiz
 {
@@ -16,23 +17,23 @@ public static class SqlPubWiz
             cadena.DataSource = args[Array.IndexOf(args, "-S") + 1];
             cadena.InitialCatalog = args[Array.IndexOf(args, "-d") + 1];
             cadena.UserID = Environment.UserName;
-            string script = "";
+            StringBuilder script = new StringBuilder();
             using (SqlConnection conn = new SqlConnection(cadena.ConnectionString))
             {
                 conn.Open();
                 foreach (string[] tabla in Leer(conn, "SELECT name, sql FROM sqlite_master WHERE type = 'table'"))
                 {
                     string nombre = "[" + tabla[0].Replace("]", "]]") + "]";
-                    script += tabla[1] + ";\nGO\n";
+                    script.Append(tabla[1] + ";\nGO\n");
                     foreach (string[] fila in Leer(conn, "SELECT * FROM " + nombre))
                     {
-                        script += "INSERT INTO " + nombre + " VALUES (" + string.Join(", ", fila.Select(v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'")) + ");\nGO\n";
+                        script.Append("INSERT INTO " + nombre + " VALUES (" + string.Join(", ", fila.Select(v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'")) + ");\nGO\n");
                     }
                 }
             }
             //El archivo aparece entero al final, pues quien llama toma su aparicion como el fin
             string ruta = args[args.Length - 1];
-            File.WriteAllText(ruta + ".tmp", script);
+            File.WriteAllText(ruta + ".tmp", script.ToString());
             File.Delete(ruta);
             File.Move(ruta + ".tmp", ruta);
             return 0;
