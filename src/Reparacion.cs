@@ -124,6 +124,10 @@ namespace SuspectDataBase
             {
                 throw ex;
             }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         private string LeerArchivo(string ruta)
@@ -162,6 +166,10 @@ namespace SuspectDataBase
             {
                 throw ex;
             }
+            finally
+            {
+                conn.Close();
+            }
         }
 
         public void RecuperarBaseDatos()
@@ -173,8 +181,8 @@ namespace SuspectDataBase
             //Archivo .SQL de Repaldo de la Base de Datos.
             string query = LeerArchivo(this.ObtenerRutaSistema() + this._baseDatos + ".sql");
 
-            //Remplazar Comandos GO por nada.
-            query = Regex.Replace(query, @"^[ \t]*GO[ \t]*\r?$", " ", RegexOptions.Multiline);
+            //Separar en lotes por los comandos GO.
+            string[] lotes = Regex.Split(query, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline);
    
             //Crear BD
             CrearBaseDatos();
@@ -185,11 +193,14 @@ namespace SuspectDataBase
                 // Opening here fails early if the new database cannot be reached.
                 SqlConnection conn = new SqlConnection(this.CrearCadenaConexion(this.BaseDatos));
                 conn.Open();
+                conn.Close();
 
                 ds = new DataSet();
-                SqlDataAdapter Adap = new SqlDataAdapter(query, this.CrearCadenaConexion(this.BaseDatos));
-                // Since the GO separators were removed, Fill sends the whole script as one batch.
-                Adap.Fill(ds);
+                foreach (string lote in lotes)
+                {
+                    SqlDataAdapter Adap = new SqlDataAdapter(lote, this.CrearCadenaConexion(this.BaseDatos));
+                    Adap.Fill(ds);
+                }
 
                 MessageBox.Show("La base de datos se reparó.", "Resultado de diagnóstico.", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
@@ -221,6 +232,7 @@ namespace SuspectDataBase
                     File.Delete(this.ObtenerRutaSistema() + nombreBDNueva + ".sql");
                 }
 
+                this.RutaSql = this.ObtenerRutaSistema() + nombreBDNueva + ".sql";
                 //Argumento de Comando SQLPubWiz
                 string arg = "script -d " + CitarArgumento(nombreBdReparar) + " -S " + CitarArgumento(this.Servidor) + " " + CitarArgumento(this.ObtenerRutaSistema() + nombreBDNueva + ".sql");
 
@@ -250,7 +262,9 @@ namespace SuspectDataBase
         {
             try
             {
-                MessageBox.Show("Se creó un script con los datos en la siguiente ruta: " + ObtenerRutaSistema() + this._baseDatos + ".sql", "Resultado de diagnóstico.", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                Process p = (Process)sender;
+                MessageBox.Show(p.ExitCode != 0 ? "No se pudo crear el script." : "Se creó un script con los datos en la siguiente ruta: " + this.RutaSql, "Resultado de diagnóstico.", MessageBoxButtons.OK, p.ExitCode != 0 ? MessageBoxIcon.Error : MessageBoxIcon.Information);
+                p.Dispose();
             }
             catch (Exception ex)
             {
@@ -286,15 +300,17 @@ namespace SuspectDataBase
         //Hace un respaldo completo de la Base de Datos seleccionada
         public void RespaldarBaseDatos()
         {
-            SqlConnection conect = new SqlConnection(this.CrearCadenaConexion("Master"));
-            // INIT overwrites any backup sets already in the target, and STATS=10 reports progress
-            // every 10 percent.
-            SqlCommand comand = new SqlCommand(@"BACKUP DATABASE " + CitarNombre(this.BaseDatos) + " TO DISK='" + CitarTexto(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.BaseDatos + ".bak")) + @"' WITH INIT,STATS=10", conect);
-            comand.Connection.Open();
-            comand.CommandTimeout = 900000;
-            comand.ExecuteNonQuery();
-            comand.Connection.Close();
-            comand.Dispose();
+            using (SqlConnection conect = new SqlConnection(this.CrearCadenaConexion("Master")))
+            {
+                // INIT overwrites any backup sets already in the target, and STATS=10 reports progress
+                // every 10 percent.
+                SqlCommand comand = new SqlCommand(@"BACKUP DATABASE " + CitarNombre(this.BaseDatos) + " TO DISK='" + CitarTexto(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.BaseDatos + ".bak")) + @"' WITH INIT,STATS=10", conect);
+                comand.Connection.Open();
+                comand.CommandTimeout = 900000;
+                comand.ExecuteNonQuery();
+                comand.Connection.Close();
+                comand.Dispose();
+            }
         }
 
         public IList<string> ObtenerServidores()

@@ -1,5 +1,5 @@
-// Stand-in for SQL Server, not SQL Server: a small TDS listener on loopback that keeps each database
-// as one SQLite file, NAME.mdf, in a folder, and answers only what Reparacion and SqlPubWiz send.
+// Stand-in for SQL Server: a TDS listener on loopback that keeps each database as a SQLite file
+// NAME.mdf in a folder, and answers only what Reparacion and SqlPubWiz send.
 // Usage: mono ServidorSql.exe FOLDER [PORT]
 using System;
 using System.Collections.Generic;
@@ -15,7 +15,7 @@ using Mono.Data.Sqlite;
 
 public static class ServidorSql
 {
-    //Nombres entre corchetes y textos entre comillas simples, como los cita Reparacion
+    //Nombres entre corchetes y textos entre comillas simples
     private const string Nombre = @"\[((?:[^\]]|\]\])*)\]";
     private const string Texto = @"'((?:[^']|'')*)'";
 
@@ -154,8 +154,7 @@ public static class ServidorSql
         Match m;
         if ((m = Coincide(sql, @"DBCC\s+CHECKDB\s*\(\s*" + Texto)).Success)
         {
-            //Cada problema que informa SQLite es una fila, y tambien el error que corte la
-            //revision; una base sana no da filas
+            //Cada problema es una fila, y el error que corte la revision; una base sana no da filas
             List<string> problemas = new List<string>();
             try
             {
@@ -191,8 +190,13 @@ public static class ServidorSql
         {
             File.Copy(RutaBase(m.Groups[1].Value.Replace("]]", "]")), m.Groups[2].Value.Replace("''", "'"), true);
         }
-        else
+        else if (sql.Trim() != "")
         {
+            //Una vista o un disparador abre su lote
+            if ((m = Regex.Match(sql, @"\S[\s\S]*\b(CREATE\s+(VIEW|TRIGGER))\b", RegexOptions.IgnoreCase)).Success)
+            {
+                throw new Exception("'" + m.Groups[1].Value + "' must be the first statement in a query batch.");
+            }
             using (SqliteConnection conn = Abrir(baseDatos))
             using (SqliteDataReader lector = new SqliteCommand(sql, conn).ExecuteReader())
             {

@@ -1,5 +1,5 @@
-// Stand-in for the publishing wizard SqlPubWiz.exe, not the wizard: `script -d DATABASE -S SERVER FILE`
-// reads the database through the stand-in SQL Server and writes a script of its tables and rows.
+// Stand-in for the publishing wizard SqlPubWiz.exe: `script -d DATABASE -S SERVER FILE` reads the
+// database through the stand-in SQL Server and writes it as a script.
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
@@ -16,26 +16,21 @@ public static class SqlPubWiz
             SqlConnectionStringBuilder cadena = new SqlConnectionStringBuilder();
             cadena.DataSource = args[Array.IndexOf(args, "-S") + 1];
             cadena.InitialCatalog = args[Array.IndexOf(args, "-d") + 1];
-            cadena.UserID = Environment.UserName;
             StringBuilder script = new StringBuilder();
             using (SqlConnection conn = new SqlConnection(cadena.ConnectionString))
             {
                 conn.Open();
-                foreach (string[] tabla in Leer(conn, "SELECT name, sql FROM sqlite_master WHERE type = 'table'"))
+                foreach (string[] objeto in Leer(conn, "SELECT name, sql, type FROM sqlite_master WHERE sql NOT NULL ORDER BY type <> 'table'"))
                 {
-                    string nombre = "[" + tabla[0].Replace("]", "]]") + "]";
-                    script.Append(tabla[1] + ";\nGO\n");
-                    foreach (string[] fila in Leer(conn, "SELECT * FROM " + nombre))
+                    string nombre = "[" + objeto[0].Replace("]", "]]") + "]";
+                    script.Append(objeto[1] + ";\nGO\n");
+                    foreach (string[] fila in Leer(conn, objeto[2] == "table" ? "SELECT * FROM " + nombre : "SELECT 1 WHERE 0"))
                     {
                         script.Append("INSERT INTO " + nombre + " VALUES (" + string.Join(", ", fila.Select(v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'")) + ");\nGO\n");
                     }
                 }
             }
-            //El archivo aparece entero al final, pues quien llama toma su aparicion como el fin
-            string ruta = args[args.Length - 1];
-            File.WriteAllText(ruta + ".tmp", script.ToString());
-            File.Delete(ruta);
-            File.Move(ruta + ".tmp", ruta);
+            File.WriteAllText(args[args.Length - 1], script.ToString());
             return 0;
         }
         catch (Exception ex)

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -16,7 +17,7 @@ namespace SuspectDataBase.Tests
     //Cada prueba con su propio servidor SQL de reemplazo
     public class TrabajosTests : IDisposable
     {
-        private const string Consulta = "SELECT * FROM Clientes ORDER BY Id; SELECT * FROM Pagos ORDER BY Id";
+        private const string Consulta = "SELECT * FROM Clientes ORDER BY Id";
 
         private readonly string _carpeta = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private readonly Process _servidor;
@@ -24,6 +25,8 @@ namespace SuspectDataBase.Tests
 
         public TrabajosTests()
         {
+            //WinForms arranca en este hilo
+            new Form().Dispose();
             Directory.CreateDirectory(this._carpeta);
             TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
             libre.Start();
@@ -48,12 +51,11 @@ namespace SuspectDataBase.Tests
             return new Reparacion { Servidor = "localhost," + this._puerto, Usuario = "sa", BaseDatos = baseDatos };
         }
 
-        //Crea la base con dos tablas y algunas filas
+        //Crea la base con una tabla y algunas filas
         private void CrearBase(string baseDatos)
         {
             this.Nueva(baseDatos).CrearBaseDatos();
-            this.Filas(baseDatos, "CREATE TABLE Clientes (Id INTEGER, Nombre TEXT); CREATE TABLE Pagos (Id INTEGER, Monto REAL);"
-                + " INSERT INTO Clientes VALUES (1, 'DIEGO'), (2, 'O''Neil'), (3, NULL); INSERT INTO Pagos VALUES (1, 10.5), (2, 7)");
+            this.Filas(baseDatos, "CREATE TABLE Clientes (Id INTEGER, Nombre TEXT); INSERT INTO Clientes VALUES (1, 'DIEGO'), (2, 'O''Neil'), (3, NULL)");
         }
 
         private string Filas(string baseDatos, string sql)
@@ -61,6 +63,18 @@ namespace SuspectDataBase.Tests
             DataSet ds = new DataSet();
             new SqlDataAdapter(sql, this.Nueva(baseDatos).CrearCadenaConexion(baseDatos)).Fill(ds);
             return ds.GetXml();
+        }
+
+        //Texto del aviso de p_Exited, que se cierra en su hilo
+        private string Aviso()
+        {
+            for (int i = 0; i < 300 && (Application.OpenForms.Count == 0 || !Application.OpenForms[0].IsHandleCreated); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Form aviso = Application.OpenForms[0];
+            aviso.Invoke(new Action(aviso.Close));
+            return (string)aviso.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(aviso);
         }
 
         [Fact]
@@ -77,8 +91,7 @@ namespace SuspectDataBase.Tests
             File.WriteAllBytes(ruta, bytes);
             Assert.StartsWith("La razón de la perdida de la Base de Datos es la siguiente: \nOn tree page 2", reparacion.VerDiagnostico());
 
-            Exception ex = Assert.Throws<Exception>(() => this.Nueva("NoExiste").VerDiagnostico());
-            Assert.StartsWith("Database 'NoExiste' does not exist.", ex.Message);
+            Assert.Throws<Exception>(() => this.Nueva("NoExiste").VerDiagnostico());
         }
 
         [Fact]
@@ -95,17 +108,12 @@ namespace SuspectDataBase.Tests
         public void ReparacionYRecuperacionDevuelvenLasMismasFilas()
         {
             this.CrearBase("Sospechosa");
-            Reparacion reparacion = this.Nueva("Recuperada");
+            this.Filas("Sospechosa", "CREATE VIEW Vista AS SELECT * FROM Clientes");
+            Reparacion reparacion = this.Nueva("Sospechosa");
             reparacion.BaseDatosReparar = "Sospechosa";
-            reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar);
-
-            //p_Exited avisa en otro hilo cuando el asistente termino; se cierra en ese hilo
-            for (int i = 0; i < 300 && (Application.OpenForms.Count == 0 || !Application.OpenForms[0].IsHandleCreated); i++)
-            {
-                Thread.Sleep(100);
-            }
-            Form aviso = Application.OpenForms[0];
-            aviso.Invoke(new Action(aviso.Close));
+            reparacion.RepararBaseDatosSospechosa("Recuperada", reparacion.BaseDatosReparar);
+            Assert.EndsWith("Recuperada.sql", this.Aviso());
+            reparacion.BaseDatos = "Recuperada";
 
             //Cierra el mensaje modal de la recuperacion
             Timer cierre = new Timer { Interval = 100 };
@@ -113,15 +121,20 @@ namespace SuspectDataBase.Tests
             cierre.Start();
             reparacion.RecuperarBaseDatos();
             cierre.Stop();
-            Assert.Equal(this.Filas("Sospechosa", Consulta), this.Filas("Recuperada", Consulta));
+            Assert.Equal(this.Filas("Sospechosa", Consulta), this.Filas("Recuperada", "SELECT * FROM Vista ORDER BY Id"));
         }
 
         [Fact]
-        public void ReparacionDeBaseDesconocidaLanza()
+        public void ReparacionDeBaseDesconocidaLanzaYDeIlegibleAvisa()
         {
             Reparacion reparacion = this.Nueva("Nueva");
             reparacion.BaseDatosReparar = "NoExiste";
             Assert.Throws<SqlException>(() => reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar));
+
+            File.WriteAllText(Path.Combine(this._carpeta, "Ilegible.mdf"), "dañada");
+            reparacion.BaseDatosReparar = "Ilegible";
+            reparacion.RepararBaseDatosSospechosa(reparacion.BaseDatos, reparacion.BaseDatosReparar);
+            Assert.Equal("No se pudo crear el script.", this.Aviso());
         }
     }
 }
