@@ -234,7 +234,7 @@ namespace SuspectDataBase
 
                 this.RutaSql = this.ObtenerRutaSistema() + nombreBDNueva + ".sql";
                 //Argumento de Comando SQLPubWiz
-                string arg = "script -d " + CitarArgumento(nombreBdReparar) + " -S " + CitarArgumento(this.Servidor) + " " + CitarArgumento(this.ObtenerRutaSistema() + nombreBDNueva + ".sql");
+                string arg = "script -d " + CitarArgumento(nombreBdReparar) + " -S " + CitarArgumento(this.Servidor) + " " + CitarArgumento(this.RutaSql);
 
                 //Proceso que ejecuta el comando.
                 Process p = new Process();

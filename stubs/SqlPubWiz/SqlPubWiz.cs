@@ -24,9 +24,12 @@ public static class SqlPubWiz
                 {
                     string nombre = "[" + objeto[0].Replace("]", "]]") + "]";
                     script.Append(objeto[1] + ";\nGO\n");
-                    foreach (string[] fila in Leer(conn, objeto[2] == "table" ? "SELECT * FROM " + nombre : "SELECT 1 WHERE 0"))
+                    if (objeto[2] == "table")
                     {
-                        script.Append("INSERT INTO " + nombre + " VALUES (" + string.Join(", ", fila.Select(v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'")) + ");\nGO\n");
+                        foreach (string[] fila in Leer(conn, "SELECT * FROM " + nombre))
+                        {
+                            script.Append("INSERT INTO " + nombre + " VALUES (" + string.Join(", ", fila.Select(v => v == null ? "NULL" : "'" + v.Replace("'", "''") + "'")) + ");\nGO\n");
+                        }
                     }
                 }
             }

@@ -65,7 +65,7 @@ namespace SuspectDataBase.Tests
             return ds.GetXml();
         }
 
-        //Texto del aviso de p_Exited, que se cierra en su hilo
+        //Texto del aviso de p_Exited, cerrado en su hilo
         private string Aviso()
         {
             for (int i = 0; i < 300 && (Application.OpenForms.Count == 0 || !Application.OpenForms[0].IsHandleCreated); i++)
