@@ -118,7 +118,7 @@ namespace SuspectDataBase
 
             try
             {
-                comand.ExecuteNonQuery(); ;
+                comand.ExecuteNonQuery();
             }
             catch (SqlException ex)
             {
@@ -160,7 +160,7 @@ namespace SuspectDataBase
 
             try
             {
-                comand.ExecuteNonQuery(); ;
+                comand.ExecuteNonQuery();
             }
             catch (SqlException ex)
             {
