@@ -224,15 +224,15 @@ namespace SuspectDataBase
                 //Cambiar estado a Emergencia para Sacrficar la base de datos antes de proceder.
                 this.CambiarEstadoBaseDatos();
                 
+                this.RutaSql = this.ObtenerRutaSistema() + nombreBDNueva + ".sql";
                 //Eliminar Ultimo Script si existe.
-                if (File.Exists(this.ObtenerRutaSistema() + nombreBDNueva + ".sql"))
+                if (File.Exists(this.RutaSql))
                 {
                     // The old script is deleted so a leftover file is not taken as this run's
                     // output.
-                    File.Delete(this.ObtenerRutaSistema() + nombreBDNueva + ".sql");
+                    File.Delete(this.RutaSql);
                 }
 
-                this.RutaSql = this.ObtenerRutaSistema() + nombreBDNueva + ".sql";
                 //Argumento de Comando SQLPubWiz
                 string arg = "script -d " + CitarArgumento(nombreBdReparar) + " -S " + CitarArgumento(this.Servidor) + " " + CitarArgumento(this.RutaSql);
 
